@@ -52,9 +52,10 @@ namespace FenteMex.Stubs
             {
                 HttpListenerContext context = web.GetContext();
                 bool found = context.Request.HttpMethod == "GET" && context.Request.Url.AbsolutePath == "/MXSTA";
-                byte[] body = Encoding.UTF8.GetBytes(found ? File.ReadAllText(file) : "Not found");
-                context.Response.StatusCode = found ? 200 : 404;
-                context.Response.ContentType = found ? "application/json" : "text/plain";
+                string text = found ? Read() : null;
+                byte[] body = Encoding.UTF8.GetBytes(text ?? (found ? "Status file unreadable" : "Not found"));
+                context.Response.StatusCode = text != null ? 200 : found ? 503 : 404;
+                context.Response.ContentType = text != null ? "application/json" : "text/plain";
                 context.Response.ContentLength64 = body.Length;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();
@@ -96,8 +97,18 @@ namespace FenteMex.Stubs
         {
             string query = line.ToUpperInvariant();
             if (!query.StartsWith("TKA GET ", StringComparison.Ordinal)) { return "[SUCCESS] " + line; }
-            var status = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(File.ReadAllText(file));
+            Dictionary<string, object> status;
+            try { status = new JavaScriptSerializer().DeserializeObject(Read() ?? "") as Dictionary<string, object>; }
+            catch (ArgumentException) { status = null; }
+            if (status == null) { return "[ERROR] Status file unreadable"; }
             return Answer(status, query) ?? "[ERROR] Unknown query or device";
+        }
+
+        /// <summary>The status file's text, or null while it can't be read, so that editing it never stops the stand-in.</summary>
+        private static string Read()
+        {
+            try { return File.ReadAllText(file); }
+            catch (IOException) { return null; }
         }
 
         private static string Answer(Dictionary<string, object> status, string query)
