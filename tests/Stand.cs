@@ -82,14 +82,21 @@ namespace FenteMex.Tests
         internal void WithStatus(Func<string, string> edit, Action body)
         {
             string original = File.ReadAllText(StatusFile), version = Controller.Read("version");
-            File.WriteAllText(StatusFile, edit(original));
+            Write(edit(original));
             try { body(); }
             finally
             {
-                File.WriteAllText(StatusFile, original);
+                Write(original);
                 Controller.Request("version");
                 Until(() => Controller.Read("version") == version && Controller.Read("sys.softver") == version);
             }
+        }
+
+        /// <summary>Replaces the status file in one step, so the stand-in never reads it half written.</summary>
+        private void Write(string text)
+        {
+            File.WriteAllText(StatusFile + ".new", text);
+            File.Replace(StatusFile + ".new", StatusFile, null);
         }
 
         public void Dispose()
