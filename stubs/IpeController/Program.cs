@@ -124,8 +124,8 @@ namespace FenteMex.Stubs
             string tail = match.Groups[3].Value;
             if (match.Groups[1].Value == "WALL") { return tail == "STATUS" ? Walls(status, id) : null; }
             bool encoder = match.Groups[1].Value == "ENC";
-            Dictionary<string, object>[] devices = List(status, encoder ? "in" : "out").Where(d => id == 0 || Text(d, "id") == id.ToString(CultureInfo.InvariantCulture)).ToArray();
-            if (id != 0 && devices.Length == 0) { return null; }
+            Dictionary<string, object>[] devices = Pick(List(status, encoder ? "in" : "out"), id);
+            if (devices == null) { return null; }
             if (tail == "STATUS") { return Devices(devices, encoder); }
             return encoder ? Readings(devices, tail) : null;
         }
@@ -181,20 +181,25 @@ namespace FenteMex.Stubs
 
         private static string Walls(Dictionary<string, object> status, int id)
         {
-            var walls = List(status, "vw").Where(w => id == 0 || Text(w, "id") == id.ToString(CultureInfo.InvariantCulture)).ToArray();
-            if (id != 0 && walls.Length == 0) { return null; }
+            Dictionary<string, object>[] walls = Pick(List(status, "vw"), id);
+            if (walls == null) { return null; }
             var text = new StringBuilder("Video Wall Information\r\n");
             if (walls.Length == 0) { return text.Append("None").ToString(); }
             foreach (var w in walls)
             {
                 text.Append("VW Col Row CfgSel Name\r\n" + Text(w, "id") + " " + Text(w, "col") + " " + Text(w, "row") + " " + Text(w, "cfgsel") + " " + Text(w, "name") + "\r\n");
-                object outputs;
-                w.TryGetValue("outarr", out outputs);
-                text.Append("OutID\r\n" + string.Join(" ", ((outputs as object[]) ?? new object[0]).Select(o => Scalar(o) == "0" ? "---" : Scalar(o))) + "\r\n");
+                text.Append("OutID\r\n" + string.Join(" ", Text(w, "outarr").Split(',').Select(o => o == "0" ? "---" : o)) + "\r\n");
                 text.Append("CFG Name\r\n");
                 foreach (var preset in List(w, "cfg")) { text.Append(Text(preset, "id") + " " + Text(preset, "name") + "\r\n"); }
             }
             return text.ToString().TrimEnd();
+        }
+
+        /// <summary>Every entry for id 0, else the one with that id; null when there is none.</summary>
+        private static Dictionary<string, object>[] Pick(Dictionary<string, object>[] entries, int id)
+        {
+            Dictionary<string, object>[] chosen = entries.Where(e => id == 0 || Text(e, "id") == id.ToString(CultureInfo.InvariantCulture)).ToArray();
+            return id != 0 && chosen.Length == 0 ? null : chosen;
         }
 
         private static Dictionary<string, object> Obj(Dictionary<string, object> parent, string key)
