@@ -29,10 +29,7 @@ namespace FenteMex.Tests
         [Fact]
         public void BuildsTheDecoderVolumeExample()
         {
-            string line = Commands.Build("Decoder", 7, "volume", "40", (role, id, field) =>
-                role == "Decoder" && id == 7 && field == "ol" ? "1" :
-                role == "Decoder" && id == 7 && field == "model" ? "IPE-200UD-TZ" : "");
-            Assert.Equal("TKA SET DEC 007 AUOUTVOL 40", line);
+            Assert.Equal("TKA SET DEC 007 AUOUTVOL 40", Build("Decoder", 7, "volume", "40"));
         }
 
         [Theory]
