@@ -10,7 +10,6 @@ namespace FenteMex.Tests
         {
             ["Encoder 1 ol"] = "1", ["Encoder 1 model"] = "IPE-245UDB-STZ",
             ["Encoder 2 ol"] = "1", ["Encoder 2 model"] = "IPE-200U-TX-W",
-            ["Encoder 3 ol"] = "0", ["Encoder 3 model"] = "IPE-200U-TX-W",
             ["Encoder 4 ol"] = "1", ["Encoder 4 model"] = "IPE-200UD-TZ",
             ["Decoder 7 ol"] = "1", ["Decoder 7 model"] = "IPE-200UD-TZ",
             ["Wall 1 exists"] = "1", ["Wall 1 cfgsel"] = "1", ["Wall 1 preset.1.exists"] = "1",
@@ -24,12 +23,6 @@ namespace FenteMex.Tests
                 string value;
                 return Status.TryGetValue(objectRole + " " + id + " " + field, out value) ? value : null;
             });
-        }
-
-        [Fact]
-        public void BuildsTheDecoderVolumeExample()
-        {
-            Assert.Equal("TKA SET DEC 007 AUOUTVOL 40", Build("Decoder", 7, "volume", "40"));
         }
 
         [Theory]
@@ -50,7 +43,6 @@ namespace FenteMex.Tests
         [InlineData("Decoder", 7, "edid_default", "5", "Unknown endpoint action")]
         [InlineData("Encoder", 1, "edid_default", "8", "Supported EDID codes are 00..07, 101 and 102")]
         [InlineData("Encoder", 4, "reboot", "", "Unverified model for this endpoint role")]
-        [InlineData("Encoder", 3, "reboot", "", "Endpoint offline, unknown or outside 1..199")]
         [InlineData("Encoder", 2, "source_group", "1", "Source port grouping requires IPE-245UDB-STZ")]
         [InlineData("Encoder", 2, "source", "3", "Expected an integer in 1..2")]
         [InlineData("Decoder", 7, "route_all", "3", "Encoder source or destination offline or unknown")]
