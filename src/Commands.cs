@@ -9,7 +9,7 @@
  */
 using System;
 using System.Globalization;
-using System.Text;
+using System.Text.RegularExpressions;
 
 namespace FenteMex
 {
@@ -436,7 +436,7 @@ namespace FenteMex
         {
             text = (text ?? "").Trim();
             int value;
-            if (!System.Text.RegularExpressions.Regex.IsMatch(text, @"\A-?[0-9]+\z") ||
+            if (!Regex.IsMatch(text, @"\A-?[0-9]+\z") ||
                 !int.TryParse(text, NumberStyles.AllowLeadingSign, Invariant, out value) ||
                 value < min || value > max)
                 throw Invalid("Expected an integer in " + min + ".." + max);
@@ -520,7 +520,7 @@ namespace FenteMex
             if (groups.Length == 0) throw Invalid("Empty hexadecimal payload");
             foreach (string group in groups)
                 if (group.Length != width ||
-                    !System.Text.RegularExpressions.Regex.IsMatch(group, @"\A[0-9A-Fa-f]+\z"))
+                    !Regex.IsMatch(group, @"\A[0-9A-Fa-f]+\z"))
                     throw Invalid("Use space-separated groups of " + width + " hexadecimal digits");
             return string.Join(" ", groups).ToUpperInvariant();
         }
@@ -541,7 +541,7 @@ namespace FenteMex
             // the framing lowercased.
             string[] p = Parts(arg, 3);
             string bits = p[2].ToLowerInvariant();
-            if (!System.Text.RegularExpressions.Regex.IsMatch(bits, @"\A[5-8][noe][12]\z"))
+            if (!Regex.IsMatch(bits, @"\A[5-8][noe][12]\z"))
                 throw Invalid("Use 5..8 data bits, n/o/e parity and 1..2 stop bits (e.g. 8n1)");
             return "GUEST " + Choice(p[0], "ON|OFF") +
                 " BR " + Baud(p[1], GuestRates) + " BIT " + bits;
