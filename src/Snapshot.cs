@@ -130,10 +130,10 @@ namespace FenteMex
         /// </summary>
         static void Copy(Fields row, Dictionary<string, object> obj, string keys, string prefix)
         {
-            foreach (var pair in keys.Split(' '))
+            foreach (var key in keys.Split(' '))
             {
-                string value = Val(obj, pair);
-                if (value.Length > 0) row[prefix + pair] = value;
+                string value = Val(obj, key);
+                if (value.Length > 0) row[prefix + key] = value;
             }
         }
         static string Csv(IEnumerable<string> values) { return String.Join(",", values.ToArray()); }
@@ -581,7 +581,7 @@ namespace FenteMex
                             if (role == Wall && pair.Value.ContainsKey("preset.count")) foreach (string key in target.Keys.Where(k => k.StartsWith("preset.", StringComparison.Ordinal)).ToArray()) target.Remove(key);
                             // Fields are overwritten one by one, so keys from older replies
                             // survive unless the newer reply sets them.
-                            foreach (var pair2 in pair.Value) target[pair2.Key] = pair2.Value;
+                            foreach (var field in pair.Value) target[field.Key] = field.Value;
                         }
             }
             var controller = report.Row(Controller, 0); if (order.Count > 0) controller["exists"] = "1";
@@ -590,8 +590,8 @@ namespace FenteMex
             Report system; if (sources.TryGetValue("TKA GET STATUS", out system)) foreach (var pair in report.Tables[Encoder]) { Fields status; pair.Value["ol"] = system.Tables[Encoder].TryGetValue(pair.Key, out status) ? status.Read("ol") : ""; }
             foreach (string role in new[] { Encoder, Decoder, Wall })
             {
-                bool exists = report.Inventories.Contains(role); SortedDictionary<int, Fields> rows = report.Tables[role];
-                if (!exists) continue;
+                SortedDictionary<int, Fields> rows = report.Tables[role];
+                if (!report.Inventories.Contains(role)) continue;
                 // Controller summary keys use the prefixes enc., dec. and wall., and are written
                 // only for roles that have an inventory.
                 string prefix = role == Encoder ? "enc." : role == Decoder ? "dec." : "wall."; int onlineCount = 0, offlineCount = 0; var list = new List<string>();
@@ -605,9 +605,9 @@ namespace FenteMex
                 }
                 // ids is the comma list of ids in ascending order, matching the order used in
                 // list.
-                report.Row(Controller, 0)[prefix + "count"] = Num(rows.Count); report.Tables[Controller][0][prefix + "list"] = ListText(list); report.Tables[Controller][0][prefix + "ids"] = Csv(rows.Keys.Select(Num));
+                controller[prefix + "count"] = Num(rows.Count); controller[prefix + "list"] = ListText(list); controller[prefix + "ids"] = Csv(rows.Keys.Select(Num));
                 // countsvalid is "1" only when every endpoint's online state is known.
-                if (role != Wall) { int unknown = rows.Count - onlineCount - offlineCount; report.Tables[Controller][0][prefix + "online"] = Num(onlineCount); report.Tables[Controller][0][prefix + "offline"] = Num(offlineCount); report.Tables[Controller][0][prefix + "unknown"] = Num(unknown); report.Tables[Controller][0][prefix + "countsvalid"] = unknown == 0 ? "1" : "0"; }
+                if (role != Wall) { int unknown = rows.Count - onlineCount - offlineCount; controller[prefix + "online"] = Num(onlineCount); controller[prefix + "offline"] = Num(offlineCount); controller[prefix + "unknown"] = Num(unknown); controller[prefix + "countsvalid"] = unknown == 0 ? "1" : "0"; }
             }
             // Two fixed input orders apply to specific model strings, and other models get no
             // input key. The value is the 1-based position of the source code: "HDMI" in the
