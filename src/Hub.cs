@@ -21,7 +21,7 @@ namespace FenteMex
         private IpeSession session;
         private readonly object sync = new object();
 
-        private string stopped = "Stopped";
+        private string stoppedResult = "Stopped";
         /// <summary>
         /// Keeps the session's last update captured by Stop, so LastUpdate still reports it after
         /// the session is gone; Start clears it.
@@ -59,7 +59,7 @@ namespace FenteMex
                 // with linkPort=0 leaves no session.
                 if (badHost || (remote != 0 && linkPort == 0))
                 {
-                    stopped = "Enter an IPv4 address or hostname and a remote link port when using Remote mode";
+                    stoppedResult = "Enter an IPv4 address or hostname and a remote link port when using Remote mode";
                     return;
                 }
                 session = new IpeSession(id, host, remote != 0, linkPort);
@@ -73,7 +73,7 @@ namespace FenteMex
             {
                 if (session != null) { stoppedUpdate = session.LastUpdate; session.Stop(); }
                 session = null;
-                stopped = "Stopped";
+                stoppedResult = "Stopped";
             }
         }
 
@@ -81,7 +81,7 @@ namespace FenteMex
         internal bool IpeOnline { get { lock (sync) { return session != null && session.IpeOnline; } } }
         internal bool Valid { get { lock (sync) { return session != null && session.Valid; } } }
         internal string LastUpdate { get { lock (sync) { return session == null ? stoppedUpdate : session.LastUpdate; } } }
-        internal string Result { get { lock (sync) { return session == null ? stopped : session.Result; } } }
+        internal string Result { get { lock (sync) { return session == null ? stoppedResult : session.Result; } } }
 
         internal string Get(string role, int target, string key)
         {
