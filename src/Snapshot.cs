@@ -281,7 +281,7 @@ namespace FenteMex
             if (Item(root, "mx") != null) Matrix(controller, Obj(root["mx"]));
             // vw is always required, because ArrayOf fails on null, so wall lists are always
             // present once parsing gets past this point.
-            object[] windows = ArrayOf(Item(root, "vw"), 255);
+            object[] walls = ArrayOf(Item(root, "vw"), 255);
             foreach (string role in new[] { Encoder, Decoder, Wall })
             {
                 object containerValue = Item(root, role == Encoder ? "in" : role == Decoder ? "out" : "vw");
@@ -291,7 +291,7 @@ namespace FenteMex
                 // Having the container present makes this reply a complete listing for the role,
                 // so DropSuperseded and Rebuild prune ids it lacks.
                 report.Inventories.Add(role);
-                foreach (var candidate in role == Wall ? windows : ArrayOf(containerValue, 199))
+                foreach (var candidate in role == Wall ? walls : ArrayOf(containerValue, 199))
                 {
                     // Wall ids run 1..255 and endpoint ids 1..199; a repeated id rejects the whole
                     // reply.
