@@ -27,8 +27,8 @@ namespace FenteMex
         private readonly Queue<KeyValuePair<string, bool>> pending = new Queue<KeyValuePair<string, bool>>();
         private readonly object sync = new object();
         private bool running;
+        /// <summary>The open link, null while none is; the driver is online while it is set.</summary>
         private TcpClient client;
-        private bool driverOnline;
         private bool ipeOnline;
         private bool valid;
         private string lastUpdate = "";
@@ -46,7 +46,7 @@ namespace FenteMex
         internal bool Remote { get; }
         internal ushort Port { get; }
 
-        internal bool DriverOnline { get { lock (sync) { return driverOnline; } } }
+        internal bool DriverOnline { get { lock (sync) { return client != null; } } }
         internal bool IpeOnline { get { lock (sync) { return ipeOnline; } } }
         internal bool Valid { get { lock (sync) { return valid; } } }
         internal string LastUpdate { get { lock (sync) { return lastUpdate; } } }
@@ -66,7 +66,7 @@ namespace FenteMex
                 running = false;
                 link = client;
                 client = null;
-                driverOnline = ipeOnline = false;
+                ipeOnline = false;
                 Monitor.PulseAll(sync);
             }
             // Closing the socket ends a blocked read, so the worker leaves without being waited for.
@@ -145,7 +145,6 @@ namespace FenteMex
                     {
                         if (!running) { return; }
                         client = link;
-                        driverOnline = true;
                     }
                     Serve(new IpeReplies(link.GetStream()));
                 }
@@ -159,7 +158,7 @@ namespace FenteMex
                     lock (sync)
                     {
                         if (client == link) { client = null; }
-                        driverOnline = ipeOnline = valid = false;
+                        ipeOnline = valid = false;
                     }
                 }
                 lock (sync) { if (running) { Monitor.Wait(sync, 5000); } }
